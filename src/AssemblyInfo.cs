@@ -1,7 +1,3 @@
-using System;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Windows;
 #region Using directives
 
 using System.Reflection;
