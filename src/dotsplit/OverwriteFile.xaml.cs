@@ -16,12 +16,12 @@ namespace dotsplit {
         /// FileName is a dependency property so the TextBlock, which binds to it through the
         /// window's name, updates whenever it is set.
         /// </summary>
-        public static readonly System.Windows.DependencyProperty FileNameProperty = System.Windows.DependencyProperty.Register("FileName", typeof(string), typeof(dotsplit.OverwriteFile), new System.Windows.UIPropertyMetadata(((object)(string.Empty))));
+        public static readonly System.Windows.DependencyProperty FileNameProperty = System.Windows.DependencyProperty.Register("FileName", typeof(string), typeof(dotsplit.OverwriteFile), new System.Windows.UIPropertyMetadata(string.Empty));
         
         public OverwriteFile() {
             InitializeComponent();
-            // FileName is false at the start, so a plain Overwrite or Don't overwrite answer never
-            // counts as overwrite all.
+            // OverwriteAllFiles is false at the start, so a plain Overwrite or Don't overwrite answer
+            // never counts as overwrite all.
             OverwriteAllFiles = false;
         }
         
