@@ -392,32 +392,31 @@ namespace dotsplit
 								sw.WriteLine("echo Stiskněte Ctrl + C pro přerušení obnovy souboru nebo");
 								sw.WriteLine("pause");
 								sw.WriteLine("@echo on");
-								var cmdParta = new List<string>();
+								var cmdParts = new List<string>();
 								for (int i = 0; i < createdFiles.Count; i++)
 								{
-									cmdParta.Add(createdFiles[i]);
-									if (cmdParta.Count == 5)
+									cmdParts.Add(createdFiles[i]);
+									if (cmdParts.Count == 5)
 									{
-										var cmdLine = string.Format(@"copy /b {0} ""{1}""", this.GetJoinedParts(cmdParta), EscapeBatchText(param_local.SourceFileInfo.Name, true));
+										var cmdLine = string.Format(@"copy /b {0} ""{1}""", this.GetJoinedParts(cmdParts), EscapeBatchText(param_local.SourceFileInfo.Name, true));
 										sw.WriteLine(cmdLine);
-										cmdParta.Clear();
+										cmdParts.Clear();
 										if (i < createdFiles.Count - 1)
 										{
-											cmdParta.Add(param_local.SourceFileInfo.Name);
+											cmdParts.Add(param_local.SourceFileInfo.Name);
 										}
 									}
 								}
-								if (cmdParta.Count > 0)
+								if (cmdParts.Count > 0)
 								{
-									var cmdLine = string.Format(@"copy /b {0} ""{1}""", this.GetJoinedParts(cmdParta), EscapeBatchText(param_local.SourceFileInfo.Name, true));
+									var cmdLine = string.Format(@"copy /b {0} ""{1}""", this.GetJoinedParts(cmdParts), EscapeBatchText(param_local.SourceFileInfo.Name, true));
 									sw.WriteLine(cmdLine);
 								}
 							}
 
 							worker.ReportProgress(0);
 
-							var lres = new BackgroundWorkerResult(param_local.SourceFileInfo.Name, param_local.DestinationDirectory, createdFiles, new_file);
-							args.Result = lres;
+							args.Result = new BackgroundWorkerResult(param_local.SourceFileInfo.Name, param_local.DestinationDirectory, createdFiles, new_file);
 						}
 						catch (Exception)
 						{
